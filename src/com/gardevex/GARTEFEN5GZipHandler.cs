@@ -8,6 +8,10 @@ using System.Net;
 
 namespace com.gardevex
 {
+    /// <summary>
+    /// A basic HttpHandler implementation that uses in-memory caching.
+    /// Supports gzip content encoding.
+    /// </summary>
     public class GARTEFEN5GZipHandler
     {
         public static string charSetBody = "AHIJDBCEFLMNUVGKRSTOWXPQYZ";
@@ -20,6 +24,13 @@ namespace com.gardevex
             StreamGzipContents();
         }
 
+        /// <summary>
+        /// Streams the contents of the request with optional gzip encoding.
+        ///
+        /// When gzip encoding is used, this method will zip the contents
+        /// on first request and cache the results.  The next request will
+        /// trigger a look up for the zipped contents to be streamed.
+        /// </summary>
         private void StreamGzipContents()
         {
             string cacheKey = "";
@@ -159,7 +170,7 @@ namespace com.gardevex
                 value = (pContext.Request.QueryString[name] + "");
             }
 
-            value = Regex.Replace(value, "[^0-9a-zA-Z\\\\-_,./]+", "");
+            value = Regex.Replace(value, @"[^0-9a-zA-Z\-_,./]+", "");
             return value;
         }
 
