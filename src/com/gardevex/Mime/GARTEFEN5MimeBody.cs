@@ -156,13 +156,14 @@ namespace com.gardevex.Mime
         private byte[] GetDecodedBytes()
         {
             string encoding = GetFieldValue("Content-Transfer-Encoding").Trim().ToLowerInvariant();
+            Encoding charset = GetCharset();
             if (encoding == "base64")
             {
                 return Convert.FromBase64String(Regex.Replace(body, "\\s+", ""));
             }
             if (encoding != "quoted-printable")
             {
-                return GetCharset().GetBytes(body);
+                return charset.GetBytes(body);
             }
 
             // Soft line breaks are removed, then every =XX becomes one byte.
@@ -179,7 +180,7 @@ namespace com.gardevex.Mime
                 }
                 else
                 {
-                    byte[] bytes = GetCharset().GetBytes(text.Substring(i, 1));
+                    byte[] bytes = charset.GetBytes(text.Substring(i, 1));
                     decoded.Write(bytes, 0, bytes.Length);
                 }
             }
