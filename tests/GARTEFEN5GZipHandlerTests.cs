@@ -38,7 +38,7 @@ public class GARTEFEN5GZipHandlerTests
     {
         string ver = DateTime.Now.Ticks.ToString();
         string text = File.ReadAllText(Path.Combine(Web, "js/my-editor.js"));
-        string remoteText = "var remote = " + ver + ";";
+        string remoteText = "var remote = \"caf\u00e9 " + ver + "\";";
         string remote = "http://127.0.0.1:" + RequestHelperTests.FreePort() + "/";
         HttpListener site = new HttpListener();
         site.Prefixes.Add(remote);
@@ -50,7 +50,7 @@ public class GARTEFEN5GZipHandlerTests
                 while (true)
                 {
                     HttpListenerContext context = site.GetContext();
-                    byte[] answer = Encoding.UTF8.GetBytes(context.Request.Url.AbsolutePath == "/site/remote/x.js" ? remoteText : "");
+                    byte[] answer = Encoding.UTF8.GetBytes(remoteText);
                     context.Response.OutputStream.Write(answer, 0, answer.Length);
                     context.Response.Close();
                 }
@@ -80,13 +80,22 @@ public class GARTEFEN5GZipHandlerTests
             Assert.Equal(text, Gunzip(Get(url + "/js/my-editor.js", "gzip", null, out headers)));
             Assert.Equal("gzip", headers["Content-Encoding"]);
 
+            Assert.Throws<WebException>(() => Get(url + "/js/none.js&useCache=true", "gzip", null, out headers));
+            Assert.False(File.Exists(Path.Combine(Web, "cache/editor_core.gzip-" + ver + ".gz")));
             for (int i = 0; i < 2; i++)
             {
                 Assert.Equal(text, Gunzip(Get(url + "/js/my-editor.js&useCache=true", "gzip", null, out headers)));
             }
             Assert.True(File.Exists(Path.Combine(Web, "cache/editor_core.gzip-" + ver + ".gz")));
 
-            Assert.Equal(remoteText, Encoding.UTF8.GetString(Get(url + "/remote/x.js", null, remote + "site/pages/editor.html", out headers)));
+            Assert.Equal(500, (int)((HttpWebResponse)Assert.Throws<WebException>(() =>
+                Get(url + "/remote/x.js", null, remote + "site/pages/editor.html", out headers)).Response).StatusCode);
+            Assert.False(File.Exists(Path.Combine(Web, "cache/editor_core-" + ver + ".js")));
+
+            Directory.CreateDirectory(Path.Combine(Web, "site/remote"));
+            File.WriteAllText(Path.Combine(Web, "site/remote/x.js"), remoteText);
+            string own = url.Substring(0, url.IndexOf("GZipHandler.ashx"));
+            Assert.Equal(remoteText, Encoding.UTF8.GetString(Get(url + "/remote/x.js", null, own + "site/pages/editor.html", out headers)));
             Assert.Equal(remoteText, File.ReadAllText(Path.Combine(Web, "cache/editor_core-" + ver + ".js")));
 
             Assert.Empty(Get(url + "/js/my-editor.txt", null, null, out headers));
@@ -98,6 +107,7 @@ public class GARTEFEN5GZipHandlerTests
             site.Stop();
             File.Delete(Path.Combine(Web, "cache/editor_core.gzip-" + ver + ".gz"));
             File.Delete(Path.Combine(Web, "cache/editor_core-" + ver + ".js"));
+            if (Directory.Exists(Path.Combine(Web, "site"))) Directory.Delete(Path.Combine(Web, "site"), true);
         }
     }
 }

@@ -66,7 +66,7 @@ namespace com.gardevex
             if (!(gzipAccepted))
             {
                 contentData = GetFileContents(filePath);
-                pContext.Response.AppendHeader("Content-Length", contentData.Length.ToString());
+                pContext.Response.AppendHeader("Content-Length", pContext.Response.ContentEncoding.GetByteCount(contentData).ToString());
                 pContext.Response.Write(contentData);
                 return;
             }
@@ -124,7 +124,7 @@ namespace com.gardevex
             contentData = GetFileContents(filePath);
             pContext.Response.AppendHeader("Content-Encoding", acceptEncoding);
 
-            if (useCache && cacheKey != "")
+            if (useCache && cacheKey != "" && pContext.Response.StatusCode == 200)
             {
                 if (!Directory.Exists(cacheFolder))
                 {
@@ -188,7 +188,7 @@ namespace com.gardevex
                 if (!File.Exists(localPath))
                 {
 					
-                    string url = pContext.Request.UrlReferrer.OriginalString;
+                    string url = pContext.Request.Url.GetLeftPart(UriPartial.Authority) + pContext.Request.UrlReferrer.PathAndQuery;
                     url = url.Substring(0, url.LastIndexOf("/"));
                     url = url.Substring(0, url.LastIndexOf("/"));
 
@@ -219,6 +219,8 @@ namespace com.gardevex
             }
             catch
             {
+                pContext.Response.StatusCode = 500;
+                pContext.Response.Cache.SetCacheability(HttpCacheability.NoCache);
             }
 
             return "";
