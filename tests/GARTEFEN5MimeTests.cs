@@ -51,6 +51,20 @@ public class GARTEFEN5MimeTests : IDisposable
         Assert.Equal(Two, File.ReadAllBytes(Path.Combine(save, "two.png")));
     }
 
+    [Fact]
+    public void KeepsSameNamedImagesApartAndMatchesWholeCids()
+    {
+        string message = Multipart("related", "b", Html("<img src=\"cid:img1\"><img src=\"cid:img10\">"),
+            Image("image.png", "img1", One), Image("image.png", "img10", Two));
+        string save = Path.Combine(root, "save");
+
+        string text = GARTEFEN5Mime.GARTEFEN5MimeDecode(message, save, "http://host/files/");
+
+        Assert.Equal("<img src=\"http://host/files/image.png\"><img src=\"http://host/files/2_image.png\">", text);
+        Assert.Equal(One, File.ReadAllBytes(Path.Combine(save, "image.png")));
+        Assert.Equal(Two, File.ReadAllBytes(Path.Combine(save, "2_image.png")));
+    }
+
     public static IEnumerable<object[]> BadMessages()
     {
         string html = Html("<img src=\"cid:one@x\">");
@@ -59,6 +73,7 @@ public class GARTEFEN5MimeTests : IDisposable
         yield return new object[] { "second text part", Multipart("related", "b", html, Html("again")) };
         yield return new object[] { "unreferenced attachment", Multipart("related", "b", html,
             Image("one.png", "one@x", One), Image("two.png", "two@x", Two)) };
+        yield return new object[] { "attachment without a content id", Multipart("related", "b", html, Image("two.png", "", Two)) };
         yield return new object[] { "name outside the folder", Multipart("related", "b", html,
             Image("\"../one.png\"", "one@x", One)) };
     }

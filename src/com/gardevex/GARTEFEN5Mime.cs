@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.IO;
+using System.Text.RegularExpressions;
 using com.gardevex.Mime;
 
 namespace com.gardevex
@@ -84,6 +85,13 @@ namespace com.gardevex
 
                         fileName = bodyPart.GetName();
                         deleteFilePath = System.IO.Path.Combine(fileSavePysicalPath, fileName);
+                        // A second attachment with the same name gets its part index in front of the
+                        // name, so it does not overwrite the first one's file.
+                        if (saveMimeParts.Contains(deleteFilePath))
+                        {
+                            fileName = i + "_" + fileName;
+                            deleteFilePath = System.IO.Path.Combine(fileSavePysicalPath, fileName);
+                        }
 
                         if (!IsPathInFolder(fileSavePysicalPath, deleteFilePath))
                         {
@@ -115,12 +123,14 @@ namespace com.gardevex
 
                         // Every attachment must be referenced as "cid:" in the text. An
                         // unreferenced one fails the whole message and removes everything saved so
-                        // far, including this file.
-                        if (retData.IndexOf("cid:" + cid) > (-1))
+                        // far, including this file. A reference must not go on with a character
+                        // of a longer id, so "cid:img1" does not match "cid:img10".
+                        string cidPattern = "cid:" + Regex.Escape(cid) + "(?![\\w.@-])";
+                        if (Regex.IsMatch(retData, cidPattern))
                         {
                             // Replace changes every occurrence, so the same image used twice gets
                             // the same URL.
-                            retData = retData.Replace("cid:" + cid, fileUrl + fileName);
+                            retData = Regex.Replace(retData, cidPattern, m => fileUrl + fileName);
                         }
                         else
                         {
