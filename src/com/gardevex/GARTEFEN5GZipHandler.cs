@@ -57,9 +57,7 @@ namespace com.gardevex
             bool useCache = (GetParam("useCache", "") == "true");
             filePath = GetParam("path", "");
 
-            string mimeType = "text/javascript";
-
-            pContext.Response.ContentType = mimeType;
+            pContext.Response.ContentType = "text/javascript";
             pContext.Response.Charset = "UTF-8";
             pContext.Response.Buffer = false;
 
@@ -133,8 +131,8 @@ namespace com.gardevex
                 using (Stream cacheStrm = System.IO.File.Create(gzipFile))
                 {
                     GZipStream cacheGzipStrm = new GZipStream(cacheStrm, CompressionMode.Compress, true);
-                    byte[] charSd = encoding.GetBytes(contentData.ToCharArray());
-                    cacheGzipStrm.Write(charSd, 0, charSd.Length);
+                    byte[] contentBytes = encoding.GetBytes(contentData);
+                    cacheGzipStrm.Write(contentBytes, 0, contentBytes.Length);
                     cacheGzipStrm.Close();
                 }
 
@@ -152,8 +150,8 @@ namespace com.gardevex
             else
             {
                 GZipStream respGzipStrm = new GZipStream(pContext.Response.OutputStream, CompressionMode.Compress, true);
-                byte[] charSd = encoding.GetBytes(contentData.ToCharArray());
-                respGzipStrm.Write(charSd, 0, charSd.Length);
+                byte[] contentBytes = encoding.GetBytes(contentData);
+                respGzipStrm.Write(contentBytes, 0, contentBytes.Length);
                 respGzipStrm.Close();
             }
         }
@@ -167,7 +165,7 @@ namespace com.gardevex
             }
             else
             {
-                value = (pContext.Request.QueryString[name] + "");
+                value = pContext.Request.QueryString[name];
             }
 
             value = Regex.Replace(value, @"[^0-9a-zA-Z\-_,./]+", "");
@@ -177,7 +175,7 @@ namespace com.gardevex
 
         private string GetFileContents(string path)
         {
-            string cc = "";
+            string contents = "";
             try
             {
                 if (!string.Equals(Path.GetExtension(path), ".js", StringComparison.OrdinalIgnoreCase))
@@ -196,26 +194,26 @@ namespace com.gardevex
                     string file = pContext.Server.MapPath( "." ) + m_PathChar.ToString( ) + "cache" + m_PathChar.ToString( ) + "editor_core-" + jsVersion + ".js";
                     if (File.Exists(file))
                     {
-                        StreamReader sss = new StreamReader(file);
-                        cc = sss.ReadToEnd();
-                        sss.Close();
+                        StreamReader cacheReader = new StreamReader(file);
+                        contents = cacheReader.ReadToEnd();
+                        cacheReader.Close();
                     }
                     else
                     {
-                        using (WebClient httpReq = new WebClient())
+                        using (WebClient client = new WebClient())
                         {
-                            httpReq.DownloadFile(url, file);
-                            cc = httpReq.DownloadString(url);
+                            client.DownloadFile(url, file);
+                            contents = client.DownloadString(url);
                         }
                     }
                 }
                 else
                 {
                     StreamReader sReader = new StreamReader(localPath);
-                    cc = sReader.ReadToEnd();
+                    contents = sReader.ReadToEnd();
                     sReader.Close();
                 }
-                return cc;
+                return contents;
             }
             catch
             {
