@@ -7,7 +7,7 @@ public class RequestHelper
     private static Dictionary<string, string> _mappings;
     static RequestHelper()
     {
-        _mappings = new System.Collections.Generic.Dictionary<string, string>();
+        _mappings = new Dictionary<string, string>();
         _mappings.Add(".gif", "image/gif");
         _mappings.Add(".jpe", "image/jpeg");
         _mappings.Add(".jpeg", "image/jpeg");
@@ -47,24 +47,24 @@ public class RequestHelper
 
                     if (p.Value is FormFile)
                     {
-                        FormFile o = (p.Value as FormFile);
+                        FormFile formFile = (p.Value as FormFile);
 
-                        string headerTemplate = "Content-Disposition: form-data; name=\"" + p.Key + "\"; filename=\"" + o.Name + "\"\r\nContent-Type: " + o.ContentType + "\r\n\r\n";
-                        byte[] headerbytes = System.Text.Encoding.UTF8.GetBytes(headerTemplate);
+                        string header = "Content-Disposition: form-data; name=\"" + p.Key + "\"; filename=\"" + formFile.Name + "\"\r\nContent-Type: " + formFile.ContentType + "\r\n\r\n";
+                        byte[] headerbytes = System.Text.Encoding.UTF8.GetBytes(header);
                         rs.Write(headerbytes, 0, headerbytes.Length);
 
                         byte[] buffer = new byte[32768];
                         int bytesRead = 0;
-                        if (o.Stream != null)
+                        if (formFile.Stream != null)
                         {
-                            while ((bytesRead = o.Stream.Read(buffer, 0, buffer.Length)) != 0)
+                            while ((bytesRead = formFile.Stream.Read(buffer, 0, buffer.Length)) != 0)
                             {
                                 rs.Write(buffer, 0, bytesRead);
                             }
                         }
                         else
                         {
-                            using (FileStream fileStream = System.IO.File.OpenRead(o.FilePath))
+                            using (FileStream fileStream = System.IO.File.OpenRead(formFile.FilePath))
                             {
                                 while ((bytesRead = fileStream.Read(buffer, 0, buffer.Length)) != 0)
                                 {
@@ -92,11 +92,11 @@ public class RequestHelper
 
         using (WebResponse wresp = wr.GetResponse())
         {
-            using (Stream stream2 = wresp.GetResponseStream())
+            using (Stream responseStream = wresp.GetResponseStream())
             {
-                using (StreamReader reader2 = new StreamReader(stream2))
+                using (StreamReader reader = new StreamReader(responseStream))
                 {
-                    return reader2.ReadToEnd();
+                    return reader.ReadToEnd();
                 }
             }
         }
