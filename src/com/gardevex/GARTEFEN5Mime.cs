@@ -47,7 +47,7 @@ namespace com.gardevex
             #endregion
 
             bool saveBodyText = false;
-            string deleteFilePath = string.Empty;
+            string saveFilePath = string.Empty;
             string fileName = string.Empty;
             string cid = string.Empty;
             ArrayList saveMimeParts = new ArrayList();
@@ -84,27 +84,27 @@ namespace com.gardevex
                         if (string.IsNullOrEmpty(retData)) return "";
 
                         fileName = bodyPart.GetName();
-                        deleteFilePath = System.IO.Path.Combine(fileSavePysicalPath, fileName);
+                        saveFilePath = System.IO.Path.Combine(fileSavePysicalPath, fileName);
                         // A second attachment with the same name gets its part index in front of the
                         // name, so it does not overwrite the first one's file.
-                        if (saveMimeParts.Contains(deleteFilePath))
+                        if (saveMimeParts.Contains(saveFilePath))
                         {
                             fileName = i + "_" + fileName;
-                            deleteFilePath = System.IO.Path.Combine(fileSavePysicalPath, fileName);
+                            saveFilePath = System.IO.Path.Combine(fileSavePysicalPath, fileName);
                         }
 
-                        if (!IsPathInFolder(fileSavePysicalPath, deleteFilePath))
+                        if (!IsPathInFolder(fileSavePysicalPath, saveFilePath))
                         {
                             DeleteMimeFile(saveMimeParts);
                             return "";
                         }
 
-                        bodyPart.WriteToFile(deleteFilePath);
+                        bodyPart.WriteToFile(saveFilePath);
                         // The write is checked by the file existing afterwards. Files are tracked
                         // only once written, so cleanup touches only files this call created.
-                        if (System.IO.File.Exists(deleteFilePath))
+                        if (System.IO.File.Exists(saveFilePath))
                         {
-                            saveMimeParts.Add(deleteFilePath);
+                            saveMimeParts.Add(saveFilePath);
                         }
                         else
                         {
